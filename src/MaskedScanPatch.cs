@@ -18,8 +18,8 @@ internal static class MaskedScanPatch {
         yield return AccessTools.DeclaredMethod(typeof(MaskedPlayerEnemy), nameof(MaskedPlayerEnemy.Update));
         yield return AccessTools.DeclaredMethod(typeof(MaskedPlayerEnemy), nameof(MaskedPlayerEnemy.DoAIInterval));
     }
-    private static bool VisibleControlled(PlayerControllerB player) => player.isPlayerControlled && !Plugin.IsProtected(player);
-    private static bool Unavailable(PlayerControllerB player) => player.isPlayerDead || Plugin.IsProtected(player);
+    private static bool VisibleControlled(PlayerControllerB player) => player.isPlayerControlled && !Protection.IsProtected(player);
+    private static bool Unavailable(PlayerControllerB player) => player.isPlayerDead || Protection.IsProtected(player);
     [HarmonyTranspiler]
     internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) {
         var controlled = AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.isPlayerControlled));
@@ -39,7 +39,7 @@ internal static class MaskedScanPatch {
 
     private static void ReleaseProtectedTarget(MaskedPlayerEnemy enemy) {
         if (!enemy || !enemy.IsOwner || enemy.isEnemyDead || enemy.inSpecialAnimation || KillAnimation?.GetValue(enemy) is true) return;
-        if (!Plugin.IsProtected(enemy.targetPlayer)) return;
+        if (!Protection.IsProtected(enemy.targetPlayer)) return;
         enemy.targetPlayer = null; enemy.movingTowardsTargetPlayer = enemy.moveTowardsDestination = false;
         Lost?.SetValue(enemy, false); LostTimer?.SetValue(enemy, 0f); Stare?.SetValue(enemy, null);
         if (enemy.agent && enemy.agent.enabled && enemy.agent.isOnNavMesh) enemy.agent.ResetPath();
