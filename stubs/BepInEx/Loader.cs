@@ -35,16 +35,13 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
             this.DependencyGUID = DependencyGUID;
-            MinimumVersion = new Version(MinimumDependencyVersion);
         }
 
         public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -226,7 +223,7 @@ namespace BepInEx.Bootstrap
                 try
                 {
                     var plugin = (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(next);
-                    PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = plugin };
+                    PluginInfos[metadata.GUID] = new PluginInfo { Instance = plugin };
                 }
                 catch (Exception error)
                 {

@@ -95,12 +95,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class
         {
-            foreach (Component component in Components)
-            {
-                if (component is T found && component)
-                    return found;
-            }
-            return null;
+            T[] found = GetComponents<T>();
+            return found.Length == 0 ? null : found[0];
         }
 
         internal T[] GetComponents<T>() where T : class
