@@ -75,6 +75,7 @@ internal sealed class HatMeshData
         var widthU = Math.Max(1, (float)Math.Round(perimeter * tilesPerMeter));
 
         var indices = new int[rings.Count][];
+        var seam = new int[rings.Count];
         var v = 0f;
         for (var r = 0; r < rings.Count; r++)
         {
@@ -94,12 +95,19 @@ internal sealed class HatMeshData
             indices[r] = new int[n];
             for (var s = 0; s < n; s++)
             {
-                // Closed rings divide by n because the seam point is not repeated, while open
+                // Closed rings divide by n because the seam point comes again below, while open
                 // rings divide by n - 1 so the last point lands on widthU. For example, a closed
-                // ring with n = 4 and widthU = 2 gets u = 0, 0.5, 1, 1.5.
+                // ring with n = 4 and widthU = 2 gets u = 0, 0.5, 1, 1.5, and 2 at the seam.
                 indices[r][s] = Add(rings[r][s],
                     widthU * s / (closed ? n : n - 1),
                     v);
+            }
+
+            // A closed ring repeats its first point at u = widthU, so the seam quad runs on
+            // forward instead of squeezing the texture back to 0.
+            if (closed)
+            {
+                seam[r] = Add(rings[r][0], widthU, v);
             }
         }
 
@@ -108,13 +116,13 @@ internal sealed class HatMeshData
         {
             for (var s = 0; s < segments; s++)
             {
-                // s1 wraps to 0 only on a closed ring's last segment, because open rings stop at s
-                // = n - 2.
-                int s1 = (s + 1) % n,
+                // s1 reaches n only on a closed ring's last segment, which ends on the seam
+                // points, because open rings stop at s = n - 2.
+                int s1 = s + 1,
                     a = indices[r - 1][s],
                     b = indices[r][s],
-                    c = indices[r][s1],
-                    d = indices[r - 1][s1];
+                    c = s1 < n ? indices[r][s1] : seam[r],
+                    d = s1 < n ? indices[r - 1][s1] : seam[r - 1];
                 // Each quad becomes two triangles sharing the diagonal a–c, and flip reverses both
                 // windings to turn the surface inside out.
                 if (flip)

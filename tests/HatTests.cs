@@ -84,6 +84,8 @@ public sealed class HatTests(GameFixture game) : GameTest(game)
         var tube = new HatMeshData();
         int[][] rows = tube.Loft(new[] { Ring(0f), Ring(1f) }, true);
         Assert.Equal((18, 24), (open.Triangles.Count, tube.Triangles.Count));
+        // u runs 0, 7, 14, 21 round the closed ring: its seam quad must run on to 28, not back to 0.
+        Assert.All(tube.Triangles.Chunk(3), t => Assert.InRange(t.Max(i => tube.U[i]) - t.Min(i => tube.U[i]), 0f, 7f));
 
         tube.Fan(new HatVector(0f, 1f, 0f), rows[1], true, HatVector.Up);
         tube.Fan(new HatVector(0f, 0f, 0f), rows[0], true, -HatVector.Up);
