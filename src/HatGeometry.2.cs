@@ -1,4 +1,4 @@
-namespace CaptainsHat;
+namespace CaptainsHat.V2;
 
 internal readonly struct HatVertex {
     internal readonly float X, Y, Z;

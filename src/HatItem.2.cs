@@ -7,7 +7,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-namespace CaptainsHat;
+namespace CaptainsHat.V2;
 
 internal static class HatItem {
     internal static Item Definition = null!;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace CaptainsHat;
+namespace CaptainsHat.V2;
 
 internal static class HatModel {
     internal static MeshRenderer Build(Transform root) {
