@@ -10,14 +10,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx;
 using BepInEx.Bootstrap;
-using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Rendering;
-using Random = UnityEngine.Random;
 
 namespace CaptainsHat;
 

@@ -2,7 +2,6 @@
  * Runs on the hat prefab and, each frame after updates, decides whether to re-apply
  * Physics.IgnoreCollision between its colliders and every player's controller and collider.
  */
-using GameNetcodeStuff;
 using UnityEngine;
 
 namespace CaptainsHat;

@@ -4,9 +4,7 @@
  * references, so assignments write straight into the enemy instance. The visible changes go out
  * through the enemy's server RPCs.
  */
-using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 
 namespace CaptainsHat
 {

@@ -1,10 +1,8 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using GameNetcodeStuff;
 using HarmonyLib;
-using UnityEngine;
 
 namespace CaptainsHat;
 

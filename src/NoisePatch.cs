@@ -3,7 +3,6 @@
  * position. When a protected player stands near that position, the enemy's handling of the noise
  * is skipped.
  */
-using GameNetcodeStuff;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;

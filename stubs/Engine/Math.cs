@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's value types and maths (Vector2, Vector3, Rect, Color, Color32,
-// Mathf, Random): the members the plug-in calls, written for this repository.
+// Mathf): the members the plug-in calls, written for this repository.
 using System;
 
 namespace UnityEngine
@@ -91,7 +91,4 @@ namespace UnityEngine
         public static float Sin(float value) => MathF.Sin(value);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp(t, 0f, 1f);
     }
-
-    // Empty: the plug-in only names it in an alias.
-    public static class Random { }
 }
