@@ -147,9 +147,9 @@ internal static class HatModel
             {
                 var u = i / (float)size;
                 var v = j / (float)size;
-                var texture = 0.55f * TileNoise(u, v, 4, 11)
-                              + 0.30f * TileNoise(u, v, 9, 23)
-                              + 0.15f * TileNoise(u, v, 32, 37);
+                var noise = 0.55f * TileNoise(u, v, 4, 11)
+                            + 0.30f * TileNoise(u, v, 9, 23)
+                            + 0.15f * TileNoise(u, v, 32, 37);
                 // Each sine repeats every 4 pixels, and 128 is a multiple of 4, so the weave tiles
                 // across the edge.
                 var warp = 0.5f
@@ -158,7 +158,7 @@ internal static class HatModel
                 // For example, strength 0.22 with noise 0.5 and warp 0.5 gives 1 − 0.22·0.5 =
                 // 0.89, which becomes 227. Zero strength would give white.
                 var value = (byte)Mathf.Clamp(
-                    Mathf.RoundToInt((1 - strength * (0.75f * texture + 0.25f * warp)) * 255), 0, 255);
+                    Mathf.RoundToInt((1 - strength * (0.75f * noise + 0.25f * warp)) * 255), 0, 255);
                 pixels[j * size + i] = new Color32(value, value, value, 255);
             }
         }

@@ -26,9 +26,9 @@ internal static class MaskedScanPatch {
         var unavailable = AccessTools.Method(typeof(MaskedScanPatch), nameof(Unavailable));
         foreach (var instruction in instructions) {
             if (instruction.opcode == OpCodes.Ldfld && object.Equals(instruction.operand, controlled)) {
-                var method = new CodeInstruction(instruction); method.opcode = OpCodes.Call; method.operand = visible; yield return method;
+                var call = new CodeInstruction(instruction); call.opcode = OpCodes.Call; call.operand = visible; yield return call;
             } else if (instruction.opcode == OpCodes.Ldfld && object.Equals(instruction.operand, dead)) {
-                var method = new CodeInstruction(instruction); method.opcode = OpCodes.Call; method.operand = unavailable; yield return method;
+                var call = new CodeInstruction(instruction); call.opcode = OpCodes.Call; call.operand = unavailable; yield return call;
             } else yield return instruction;
         }
     }
