@@ -15,7 +15,6 @@ namespace CaptainsHat
     /// </summary>
     internal static class HatGeometry
     {
-        private const float Pi = 3.14159265f;
         private const int Around = 96;
         /// <summary>
         /// Ellipse puts z = cz + rz·sin(theta), so Front (3π/2) is the −z side of the hat and Back
@@ -89,7 +88,7 @@ namespace CaptainsHat
         /// j = 0 gives Back and j = Around gives Back + 2π, the same direction, so a ring of Around
         /// + 1 samples closes on itself; j = 24 gives π, the −x side.
         /// </summary>
-        private static float Theta(int j) => Back + 2f * Pi * j / Around;
+        private static float Theta(int j) => Back + 2f * MathF.PI * j / Around;
         private static float Sin(float a) => (float)Math.Sin(a);
         private static float Cos(float a) => (float)Math.Cos(a);
         private static float Lerp(float a, float b, float t) => a + (b - a) * t;
@@ -133,7 +132,7 @@ namespace CaptainsHat
         /// </summary>
         private static HatVector WeltPoint(float theta, float a, float inset = 0f)
         {
-            float angle = a * 0.5f * Pi;
+            float angle = a * 0.5f * MathF.PI;
             float radius = Welt - inset;
             float wobble = Wobble(theta, 1f);
             float rx = (TopRx - Welt) * wobble + radius * Cos(angle);
@@ -344,7 +343,7 @@ namespace CaptainsHat
                 }
                 for (int j = 1; j < 6; j++)
                 {
-                    float angle = Pi * j / 6f;
+                    float angle = MathF.PI * j / 6f;
                     section.Add(frame.Center(frame.Length) + frame.Normal(frame.Length) * (half * Cos(angle))
                         + frame.Along(frame.Length) * (half * Sin(angle)));
                 }
@@ -415,13 +414,13 @@ namespace CaptainsHat
                 for (int i = 0; i <= 220; i++)
                 {
                     float theta = Front - ButtonAngle + 2f * ButtonAngle * i / 220f;
-                    HatVector p = Ellipse(theta, 0.1282f, 0.1382f, 0f, CordHeight - 0.0012f * Sin(Pi * i / 220f));
+                    HatVector p = Ellipse(theta, 0.1282f, 0.1382f, 0f, CordHeight - 0.0012f * Sin(MathF.PI * i / 220f));
                     if (i > 0)
                         travelled += (p - previous).Length;
                     previous = p;
                     // Twist follows the distance travelled, not i, so the cord makes one full turn
                     // every 11 mm of path; strand 1 adds π and stays opposite strand 0.
-                    float twist = 2f * Pi * travelled / 0.011f + strand * Pi;
+                    float twist = 2f * MathF.PI * travelled / 0.011f + strand * MathF.PI;
                     HatVector outward = BandNormal(theta);
                     // Each strand circles the path at 2 mm, in the plane of Up and the band
                     // normal.
@@ -463,7 +462,7 @@ namespace CaptainsHat
                 mesh.Tube(points, 0.0007f, 6, false, true, null);
             }
 
-            Dashes(mesh, theta => Top(theta, 0.955f, -0.0005f), Back, Back + 2f * Pi, 0.003f, 0.002f, 0.00055f);
+            Dashes(mesh, theta => Top(theta, 0.955f, -0.0005f), Back, Back + 2f * MathF.PI, 0.003f, 0.002f, 0.00055f);
 
             // Four small crosses, each made of two crossing dashes between s = 0.592 and 0.648,
             // stepping 0.11 rad from theta = 2.2.
@@ -492,7 +491,7 @@ namespace CaptainsHat
                     float u = j / 10f;
                     // Lift is 0.3 mm at the edges and 0.9 mm at the centre; warp is scaled by
                     // distance from the middle row or column, so those two stay straight.
-                    float lift = 0.0003f + 0.0006f * Sin(Pi * u) * Sin(Pi * v);
+                    float lift = 0.0003f + 0.0006f * Sin(MathF.PI * u) * Sin(MathF.PI * v);
                     float warp = 0.006f * Sin(7f * u + 3f * v);
                     row[j] = Side(Lerp(0.5f, 0.88f, u) + warp * (v - 0.5f), Lerp(0.28f, 0.62f, v) + warp * (u - 0.5f), -lift);
                 }
@@ -565,7 +564,7 @@ namespace CaptainsHat
         private static void Dash(HatMeshData mesh, HatVector a, HatVector b, float radius)
         {
             mesh.Tube(new[] { a, HatVector.Lerp(a, b, 0.5f), b }, radius, 5, false, true,
-                t => 0.55f + 0.45f * Sin(Pi * t));
+                t => 0.55f + 0.45f * Sin(MathF.PI * t));
         }
 
         private static void Badge(out HatMeshData back, out HatMeshData gold)
@@ -601,14 +600,14 @@ namespace CaptainsHat
                 {
                     // Each wreath follows an ellipse of 16.8 × 13.8 mm, mirrored by side, from
                     // 256° low down to 118° high up.
-                    float angle = Lerp(256f, 118f, i / 24f) * Pi / 180f;
+                    float angle = Lerp(256f, 118f, i / 24f) * MathF.PI / 180f;
                     stem.Add(Local(side * Cos(angle) * 0.0168f, Sin(angle) * 0.0138f - 0.0003f, 0.0028f));
                 }
                 gold.Tube(stem, 0.00065f, 6, false, true, null);
 
                 for (int i = 0; i < 9; i++)
                 {
-                    float angle = Lerp(244f, 122f, i / 8f) * Pi / 180f;
+                    float angle = Lerp(244f, 122f, i / 8f) * MathF.PI / 180f;
                     float x = side * Cos(angle) * 0.0168f;
                     float y = Sin(angle) * 0.0138f - 0.0003f;
                     HatVector at = Local(x, y, 0f);
@@ -645,7 +644,7 @@ namespace CaptainsHat
             List<HatVector> ring = new List<HatVector>();
             for (int i = 0; i < 20; i++)
             {
-                float angle = 2f * Pi * i / 20f;
+                float angle = 2f * MathF.PI * i / 20f;
                 ring.Add(Local(Cos(angle) * 0.0024f, 0.0118f + Sin(angle) * 0.0024f, 0.0034f));
             }
             gold.Tube(ring, 0.0007f, 6, true, true, null);
@@ -653,14 +652,14 @@ namespace CaptainsHat
             List<HatVector> arms = new List<HatVector>();
             for (int i = 0; i <= 20; i++)
             {
-                float angle = Lerp(200f, 340f, i / 20f) * Pi / 180f;
+                float angle = Lerp(200f, 340f, i / 20f) * MathF.PI / 180f;
                 arms.Add(Local(Cos(angle) * 0.0098f, -0.004f + Sin(angle) * 0.0098f, 0.0034f));
             }
             gold.Tube(arms, 0.001f, 8, false, true, null);
 
             for (int side = -1; side <= 1; side += 2)
             {
-                float angle = (side < 0 ? 200f : 340f) * Pi / 180f;
+                float angle = (side < 0 ? 200f : 340f) * MathF.PI / 180f;
                 HatVector tip = Local(Cos(angle) * 0.0098f, -0.004f + Sin(angle) * 0.0098f, 0.0034f);
                 HatVector direction = (right * (0.55f * side) + up).Normalized;
                 gold.Leaf(tip + direction * 0.0016f, direction, outward, 0.0056f, 0.0036f, 0.3f);
