@@ -23,7 +23,7 @@ namespace CaptainsHat
         private static readonly AccessTools.FieldRef<MaskedPlayerEnemy, bool> HandsOut = AccessTools.FieldRefAccess<MaskedPlayerEnemy, bool>("handsOut");
         private static readonly AccessTools.FieldRef<MaskedPlayerEnemy, bool> Running = AccessTools.FieldRefAccess<MaskedPlayerEnemy, bool>("running");
         private static readonly AccessTools.FieldRef<MaskedPlayerEnemy, bool> RunningRandomly = AccessTools.FieldRefAccess<MaskedPlayerEnemy, bool>("runningRandomly");
-        private const int ChaseState = 1;
+        internal const int ChaseState = 1;
 
         [HarmonyPrefix]
         private static void Prefix(MaskedPlayerEnemy __instance)

@@ -41,6 +41,6 @@ internal static class MaskedScanPatch {
         enemy.targetPlayer = null; enemy.movingTowardsTargetPlayer = enemy.moveTowardsDestination = false;
         Lost?.SetValue(enemy, false); LostTimer?.SetValue(enemy, 0f); Stare?.SetValue(enemy, null);
         if (enemy.agent && enemy.agent.enabled && enemy.agent.isOnNavMesh) enemy.agent.ResetPath();
-        if (enemy.currentBehaviourStateIndex == 1) enemy.SwitchToBehaviourState(0);
+        if (enemy.currentBehaviourStateIndex == MaskedChasePatch.ChaseState) enemy.SwitchToBehaviourState(0);
     }
 }
