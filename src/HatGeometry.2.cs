@@ -28,7 +28,7 @@ internal static class HatGeometry {
     }
     internal static HatMeshData Visor() {
         var m = new HatMeshData();
-        for (int j = 0; j <= 40; j++) { double t = -3.0159289474462013 + 2.8902652413026098 * j / 40; float c=(float)System.Math.Cos(t), s=(float)System.Math.Sin(t), y=0.025f-0.013f*s*s;
+        for (int j = 0; j <= 40; j++) { double t = -0.96 * System.Math.PI + 0.92 * System.Math.PI * j / 40; float c=(float)System.Math.Cos(t), s=(float)System.Math.Sin(t), y=0.025f-0.013f*s*s;
             m.Vertices.Add(new(c*.105f,y,s*.096f-0.015f));m.Vertices.Add(new(c*.166f,y-0.006f,s*.205f-0.015f));m.Vertices.Add(new(c*.105f,y-0.007f,s*.096f-0.015f));m.Vertices.Add(new(c*.166f,y-0.013f,s*.205f-0.015f)); if (j==0)continue;
             int p=(j-1)*4,q=j*4;m.Face(p,q+1,p+1);m.Face(p,q,q+1);m.Face(p+2,p+3,q+3);m.Face(p+2,q+3,q+2);m.Face(p+1,q+3,p+3);m.Face(p+1,q+1,q+3);m.Face(p,p+2,q+2);m.Face(p,q+2,q); }
         m.Face(0,1,3);m.Face(0,3,2); int e=160;m.Face(e,e+3,e+1);m.Face(e,e+2,e+3);return m;
